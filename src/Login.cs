@@ -1,0 +1,10 @@
+using PelroNor.http;
+
+namespace PelroNor
+{
+    public class Login
+    {
+        public string userid;
+        public string password;
+    }
+}
