@@ -430,9 +430,6 @@ namespace PelroNor
                                 Process.GetCurrentProcess().MainModule.ModuleName, Program.has_router);
                         }
                     }
-                    
-                    asyncThread = new Thread(new ThreadStart(this.ThreadFunction));
-                    asyncThread.Start();
                 }
                 else if (connectResponse.status == "error")
                 {
