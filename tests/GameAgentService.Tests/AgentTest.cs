@@ -1,5 +1,10 @@
+using GameServerStub;
+using PelroNor;
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,6 +26,47 @@ namespace GameAgentService.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Scratch, "eventlog"));
             Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "windows") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Directory.SetCurrentDirectory(Scratch);
+        }
+
+        private static GameServer server;
+
+        /// <summary>The game server stand-in, in this process; NDwebuser calls it</summary>
+        public static GameServer Server
+        {
+            get
+            {
+                if (server == null)
+                {
+                    server = new GameServer(FreePort(), "1.0.0.0", "5.0", "12", "America/Chicago", 0, "operator", "secret", Path.Combine(Scratch, "files"));
+                    server.Start();
+                    NDwebuser.baseURI = server.BaseUri;
+                }
+                return server;
+            }
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        public static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 10; i++)
+            {
+                if (condition()) return true;
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        public static string CommandsLog()
+        {
+            return File.Exists("commands.log") ? File.ReadAllText("commands.log") : "";
         }
 
         static string FindRepoRoot()
