@@ -11,11 +11,14 @@ namespace GameAgentService.Tests
         [Fact]
         public void RegistryEntryIsReadWithItsDefaultWrittenAndSet()
         {
-            Assert.Equal("1", Utilities.getRegistryEntry(@"SOFTWARE\TelbeNo", "windows_updates", "1"));
-            Assert.Equal("1", Registry.LocalMachine.OpenSubKey(@"SOFTWARE\TelbeNo").GetValue("windows_updates"));
+            string key = @"SOFTWARE\Pilot Games\" + Guid.NewGuid().ToString("N");
+            Assert.Equal("true", Utilities.getRegistryEntry(key, Program.writeStartBat, "true"));
+            Assert.Equal("true", Registry.LocalMachine.OpenSubKey(key).GetValue(Program.writeStartBat));
+            Assert.Equal("1", Utilities.getRegistryEntry(key, Program.windowsUpdates, "1"));
+            Assert.Equal("1", Registry.LocalMachine.OpenSubKey(key).GetValue(Program.windowsUpdates));
 
-            Utilities.setRegistryEntry(@"SOFTWARE\TelbeNo", "windows_updates", "0");
-            Assert.Equal("0", Utilities.getRegistryEntry(@"SOFTWARE\TelbeNo", "windows_updates", "1"));
+            Utilities.setRegistryEntry(key, Program.writeStartBat, "false");
+            Assert.Equal("false", Utilities.getRegistryEntry(key, Program.writeStartBat, "true"));
             Assert.Null(Utilities.getRegistryEntry(@"SOFTWARE\Absent", "value"));
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Absent"));
         }
@@ -47,6 +50,61 @@ namespace GameAgentService.Tests
             string[] lines = File.ReadAllLines("drivers/etc/hosts");
             Assert.Equal(2, lines.Length);
             Assert.Equal("10.0.0.2    siteserver.cyrilix.example", lines[1]);
+        }
+
+        [Fact]
+        public void RestartLogOffShutAndIPReleaseRenewRunTheWindowsCommands()
+        {
+            File.Delete("commands.log");
+            Utilities.Restart();
+            Utilities.LogOff();
+            Utilities.Shut();
+            Utilities.IPReleaseRenew();
+            Assert.True(WaitFor(() => CommandsLog().Contains("cmd /C ipconfig /renew"), 10));
+            string log = CommandsLog();
+            Assert.Contains("cmd /C shutdown -f -r -t 5", log);
+            Assert.Contains("cmd /C shutdown -l", log);
+            Assert.Contains("cmd /C shutdown -f -s -t 5", log);
+            Assert.Contains("cmd /C ipconfig /release", log);
+        }
+
+        [Fact]
+        public void DeleteDownloadsPurgesFilesOlderThanADay()
+        {
+            string downloads = Path.Combine(Scratch, "purge");
+            Directory.CreateDirectory(downloads);
+            Utilities.setRegistryEntry(@"SOFTWARE\TelbeNo", "download_location", downloads + "/");
+            File.WriteAllText(Path.Combine(downloads, "old.zip"), "old");
+            File.SetLastWriteTime(Path.Combine(downloads, "old.zip"), DateTime.Now.AddDays(-2));
+            File.WriteAllText(Path.Combine(downloads, "new.zip"), "new");
+
+            Utilities.deleteDownloads();
+            Assert.False(File.Exists(Path.Combine(downloads, "old.zip")));
+            Assert.True(File.Exists(Path.Combine(downloads, "new.zip")));
+        }
+
+        [Fact]
+        public void SetDPIPutsTheDesktopBackTo96()
+        {
+            RegistryKey desktop = Registry.CurrentUser.CreateSubKey(@"Control Panel\Desktop");
+            desktop.SetValue("LogPixels", 120);
+            desktop.DeleteValue("Win8DPIScaling", false);
+            desktop.Close();
+            try
+            {
+                Utilities.setDPI();
+                desktop = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop");
+                Assert.Equal(96, desktop.GetValue("LogPixels"));
+                Assert.Equal(1, desktop.GetValue("Win8DPIScaling"));
+                desktop.Close();
+            }
+            finally
+            {
+                desktop = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
+                desktop.DeleteValue("LogPixels", false);
+                desktop.DeleteValue("Win8DPIScaling", false);
+                desktop.Close();
+            }
         }
     }
 }
