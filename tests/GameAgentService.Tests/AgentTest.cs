@@ -64,9 +64,11 @@ namespace GameAgentService.Tests
             return condition();
         }
 
-        public static string CommandsLog()
+        /// <summary>What the Windows command stand-ins logged in the folder (by default the working one)</summary>
+        public static string CommandsLog(string folder = "")
         {
-            return File.Exists("commands.log") ? File.ReadAllText("commands.log") : "";
+            string log = Path.Combine(folder, "commands.log");
+            return File.Exists(log) ? File.ReadAllText(log) : "";
         }
 
         static string FindRepoRoot()

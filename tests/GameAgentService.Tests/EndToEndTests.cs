@@ -41,12 +41,6 @@ namespace GameAgentService.Tests
             Process.Start(new ProcessStartInfo(command, arguments) { UseShellExecute = false }).WaitForExit();
         }
 
-        private string Log()
-        {
-            string log = Path.Combine(dir, "commands.log");
-            return File.Exists(log) ? File.ReadAllText(log) : "";
-        }
-
         private bool GameRunning()
         {
             Process[] games = Process.GetProcessesByName("Cabinet");
@@ -74,8 +68,8 @@ namespace GameAgentService.Tests
                 Assert.True(GameRunning());
                 foreach (Process game in Process.GetProcessesByName("Cabinet")) game.Kill();
                 Assert.True(WaitFor(() => GameRunning(), 60));
-                Assert.Contains("cmd /C shutdown -f -r -t 5", Log());
-                Assert.True(WaitFor(() => Log().Contains("tzutil /s Central Standard Time"), 10));
+                Assert.Contains("cmd /C shutdown -f -r -t 5", CommandsLog(dir));
+                Assert.True(WaitFor(() => CommandsLog(dir).Contains("tzutil /s Central Standard Time"), 10));
 
                 server.QueueCommand("stop_game");
                 Assert.True(WaitFor(() => !GameRunning(), 60));
@@ -95,7 +89,7 @@ namespace GameAgentService.Tests
             try
             {
                 File.WriteAllText(Path.Combine(server.FilesFolder, "Cabinet_6.0.zip"), "game 6.0");
-                Assert.True(WaitFor(() => Log().Contains("deployCabinet.bat 6.0"), 240));
+                Assert.True(WaitFor(() => CommandsLog(dir).Contains("deployCabinet.bat 6.0"), 240));
                 Assert.Equal("game 6.0", File.ReadAllText(Path.Combine(dir, "run/downloads/Cabinet_6.0.zip")));
             }
             finally
