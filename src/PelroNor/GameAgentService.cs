@@ -43,7 +43,7 @@ namespace PelroNor
         protected override void OnStart(string[] args)
         {
             Program.isService = true;
-            StartApplication();
+            new Thread(StartApplication).Start(); //a pending upgrade outlasts the service start timeout
         }
 
         protected override void OnStop()
