@@ -1,5 +1,3 @@
-using PelroNor.http;
-
 namespace PelroNor
 {
     public class Login

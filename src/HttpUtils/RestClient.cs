@@ -13,11 +13,6 @@ namespace PelroNor
         GET,
         POST
     }
-
-    namespace http
-    {
-        // Login.cs imports this namespace; the client itself is HttpUtils.RestClient
-    }
 }
 
 namespace HttpUtils
