@@ -22,8 +22,7 @@ namespace PelroNor
         {
             System.Diagnostics.Debug.Print(tempURI);
             add_to_textbox(txtBox, string.Format("\r\n{0}\r\n", tempURI));
-            var uri = tempURI;
-            HttpUtils.RestClient client = new HttpUtils.RestClient(uri);
+            HttpUtils.RestClient client = new HttpUtils.RestClient(tempURI);
 
             var r = client.MakeRequest(txtBox);
             add_to_textbox(txtBox, string.Format("{0}\r\n", r.ToString()));
@@ -32,9 +31,8 @@ namespace PelroNor
 
         protected static string PostRequest(string tempURI, string postdata, TextBox txtBox)
         {
-            string uri = tempURI;
             add_to_textbox(txtBox, string.Format("\r\n{0}\r\n", tempURI));
-            HttpUtils.RestClient client = new HttpUtils.RestClient(uri);
+            HttpUtils.RestClient client = new HttpUtils.RestClient(tempURI);
             client.Method = HttpVerb.POST;
             if (tempURI.Contains("get_report")) //change content tyep for reporting only
             {
@@ -53,7 +51,6 @@ namespace PelroNor
 
         protected static string PostFile(string tempURI, string paramName, string fileName, string filePath, TextBox txtBox)
         {
-            string uri = tempURI;
             add_to_textbox(txtBox, string.Format("\r\n{0}\r\n", tempURI));
             HttpUtils.RestClient client = new HttpUtils.RestClient();
 
@@ -124,7 +121,6 @@ namespace PelroNor
             var uri = string.Format("{0}/{1}/{2}", baseURI, func, connectResp);
             if (addData != null) uri += addData;
             string tempStr = MakeRequest(uri, txtBox);
-            JsonSerializer serializer = new JsonSerializer();
             Object returnObj = null;
             if (tempStr != null && tempStr != "") returnObj = JObject.Parse(tempStr);
             return returnObj;
@@ -134,7 +130,6 @@ namespace PelroNor
             var uri = string.Format("{0}/{1}", baseURI, func);
             if (addData != null) uri += addData;
             string tempStr = MakeRequest(uri, txtBox);
-            JsonSerializer serializer = new JsonSerializer();
             Object returnObj = null;
             if (tempStr != null && tempStr != "") returnObj = JObject.Parse(tempStr);
             return returnObj;
@@ -144,7 +139,6 @@ namespace PelroNor
             var uri = string.Format("{0}/{1}/{2}", baseURI, func, connectResp);
 
             string tempStr = PostRequest(uri, jsonData, txtBox);
-            JsonSerializer serializer = new JsonSerializer();
             Object returnObj = null;
             if (tempStr != null && tempStr != "") returnObj = JObject.Parse(tempStr);
             return returnObj;
@@ -154,7 +148,6 @@ namespace PelroNor
         {
             var uri = string.Format("{0}/{1}", baseURI, func);
             string tempStr = PostRequest(uri, jsonData, txtBox);
-             JsonSerializer serializer = new JsonSerializer();
              Object returnObj = null;
              if (tempStr != null && tempStr != "") returnObj = JObject.Parse(tempStr);
             return returnObj;
@@ -191,11 +184,9 @@ namespace PelroNor
         public object getFile(string url, string filePath)
         {
             System.Diagnostics.Debug.Print(url);
-            var uri = url;
             HttpUtils.RestClient client = new HttpUtils.RestClient();
 
             var r = client.GetFile(url, filePath);
-            JsonSerializer serializer = new JsonSerializer();
             Object returnObj = null;
             if (r != null && r != "")
             {
