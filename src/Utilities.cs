@@ -8,8 +8,6 @@ using Microsoft.Win32;
 using WUApiLib;
 using System.IO;
 using System.ServiceProcess;
-using System.Drawing;
-using System.Windows.Forms;
 
 namespace PelroNor
 {
@@ -115,8 +113,7 @@ namespace PelroNor
         {
             try
             {
-                Process[] procs = null;
-                procs = Process.GetProcessesByName(appName);
+                Process[] procs = Process.GetProcessesByName(appName);
                 foreach (Process proc in procs)
                 {
                     killAppCleanly(proc);
@@ -141,8 +138,7 @@ namespace PelroNor
         {
             try
             {
-                Process[] procs = null;
-                procs = Process.GetProcessesByName(appName);
+                Process[] procs = Process.GetProcessesByName(appName);
                 foreach (Process proc in procs)
                 {
                     return proc;
@@ -169,8 +165,6 @@ namespace PelroNor
         {
             try
             {
-                Rectangle resolution = Screen.PrimaryScreen.Bounds;
-
                 StringBuilder Script = new StringBuilder();
 
                 Script.AppendLine("cd /D C:\\telbeno\\NDGDRelease");
@@ -305,7 +299,7 @@ namespace PelroNor
                 Object o = key.GetValue(keyname);
                 if (o != null)
                 {
-                    val = (string)o.ToString();
+                    val = o.ToString();
                 }
                 else
                 {
@@ -384,7 +378,6 @@ namespace PelroNor
 
         public static void setRegistryEntry(String subKey, String keyname, String defaultValue)
         {
-            String val = null;
             RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKey, true);
 
             if (key == null)
@@ -393,22 +386,11 @@ namespace PelroNor
             }
 
             key.SetValue(keyname, defaultValue);
-            val = (string)defaultValue;
             key.Close();
         }
 
         public static void addDNSEntry( )
         {
-            OperatingSystem OS = Environment.OSVersion;
-            string HostPath = @"hosts";
-            if (OS.Platform == PlatformID.Win32NT)
-            {
-                HostPath = @"system32\drivers\etc\hosts";
-            }
-
-            string fullPath = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.Windows), HostPath);
-
-
             String replace = "10.0.0.2    siteserver.cyrilix.example";
             String hostsEntry = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers/etc/hosts"), Encoding.UTF8);
 
@@ -424,10 +406,8 @@ namespace PelroNor
             }
         }
 
-        public static bool getFile( NDwebuser wu, string httpFile)
+        public static bool getFile( NDwebuser wu, string url)
         {
-            string url = httpFile;
-
             string download_location = getRegistryEntry(@"SOFTWARE\TelbeNo", "download_location", @"c:\telbeno\downloads\");
 
             String[] dWarray = url.Split(new Char[] { '/' });
@@ -447,8 +427,7 @@ namespace PelroNor
             }
             else
             {
-                String msg2 = "Could not download file {0} error {1}";
-                msg = String.Format( msg2, httpFile, (string)jResponse.message);
+                msg = String.Format("Could not download file {0} error {1}", url, (string)jResponse.message);
                 LogUtility.LogEntry(Process.GetCurrentProcess().MainModule.ModuleName, msg, "Error");
                 return false;
 
@@ -796,8 +775,6 @@ namespace PelroNor
         {
             try
             {
-                Rectangle resolution = Screen.PrimaryScreen.Bounds;
-
                 StringBuilder Script = new StringBuilder();
 
                 Script.AppendLine("if ((Get-CimInstance -ClassName Win32_ComputerSystem).PCSystemType -ne 2)");
