@@ -439,7 +439,7 @@ namespace PelroNor
                         if ((connectResponse.requested_version != null))
                         {
                             _Timer.Enabled = false;
-                            String upgradeFile = (String)connectResponse.upgrade_file;
+                            String upgradeFile = connectResponse.upgrade_file;
                             bool result = Utilities.getFile(wu, upgradeFile);
                             if (result)
                             {
@@ -448,7 +448,7 @@ namespace PelroNor
                                 Utilities.killAppByName(myShell);
 
                                 String upgrade = Utilities.getRegistryEntry("SOFTWARE\\Pilot Games", "upgrade_script", "c:\\telbeno\\deployAgent.bat");
-                                String agentRequested = (String)connectResponse.requested_version;
+                                String agentRequested = connectResponse.requested_version;
                                 if (isSafeArgument(agentRequested))
                                 {
                                     Process.Start(upgrade, agentRequested);
