@@ -376,7 +376,7 @@ namespace PelroNor
             }
         }
 
-        public static void setRegistryEntry(String subKey, String keyname, String defaultValue)
+        public static void setRegistryEntry(String subKey, String keyname, String value)
         {
             RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKey, true);
 
@@ -385,7 +385,7 @@ namespace PelroNor
                 key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(subKey);
             }
 
-            key.SetValue(keyname, defaultValue);
+            key.SetValue(keyname, value);
             key.Close();
         }
 
@@ -410,8 +410,8 @@ namespace PelroNor
         {
             string download_location = getRegistryEntry(@"SOFTWARE\TelbeNo", "download_location", @"c:\telbeno\downloads\");
 
-            String[] dWarray = url.Split(new Char[] { '/' });
-            String toBeDownloadedFile = dWarray[dWarray.Length - 1];
+            String[] urlParts = url.Split(new Char[] { '/' });
+            String toBeDownloadedFile = urlParts[urlParts.Length - 1];
             toBeDownloadedFile = download_location + toBeDownloadedFile;
 
             string msg = String.Format("Downloading file {0} to {1}", url, toBeDownloadedFile);
@@ -820,9 +820,9 @@ namespace PelroNor
                 proc.UseShellExecute = false;
                 proc.RedirectStandardOutput = true;
 
-                Process M_Proc = new Process();
-                M_Proc.StartInfo = proc;
-                M_Proc.Start();
+                Process powerShellProcess = new Process();
+                powerShellProcess.StartInfo = proc;
+                powerShellProcess.Start();
 
             }
             catch( Exception ex )

@@ -269,28 +269,28 @@ namespace PelroNor
                     if (pgKey != null)
                     {
                         Debug.Print("Opened Key");
-                        var app_nameObj = pgKey.GetValue(Program.appname);
-                        if (app_nameObj != null)
-                            Program.app_name = app_nameObj.ToString();
-                        app_nameObj = pgKey.GetValue(Program.apploc);
-                        if (app_nameObj != null)
-                            Program.app_loc = app_nameObj.ToString();
+                        var valueObj = pgKey.GetValue(Program.appname);
+                        if (valueObj != null)
+                            Program.app_name = valueObj.ToString();
+                        valueObj = pgKey.GetValue(Program.apploc);
+                        if (valueObj != null)
+                            Program.app_loc = valueObj.ToString();
                         pgKey.Close();
                         pgKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Pilot Games\\Game Terminal", true);
                         if (pgKey != null)
                         {
-                            app_nameObj = pgKey.GetValue(Program.serialkeyname);
-                            if (app_nameObj != null)
-                                Program.serial = app_nameObj.ToString();
-                            app_nameObj = pgKey.GetValue(Program.aliaskeyname);
-                            if (app_nameObj != null)
-                                Program.alias = app_nameObj.ToString();
-                            app_nameObj = pgKey.GetValue(Program.serverkeyname);
-                            if (app_nameObj != null)
-                                Program.server = app_nameObj.ToString();
-                            app_nameObj = pgKey.GetValue(Program.versionname);
-                            if (app_nameObj != null)
-                                Program.version = app_nameObj.ToString();
+                            valueObj = pgKey.GetValue(Program.serialkeyname);
+                            if (valueObj != null)
+                                Program.serial = valueObj.ToString();
+                            valueObj = pgKey.GetValue(Program.aliaskeyname);
+                            if (valueObj != null)
+                                Program.alias = valueObj.ToString();
+                            valueObj = pgKey.GetValue(Program.serverkeyname);
+                            if (valueObj != null)
+                                Program.server = valueObj.ToString();
+                            valueObj = pgKey.GetValue(Program.versionname);
+                            if (valueObj != null)
+                                Program.version = valueObj.ToString();
                             pgKey.Close();
                         }
                         if (Program.serial != null && Program.serial != "")
@@ -350,8 +350,8 @@ namespace PelroNor
                 obj.windows_updates = "0";
             Program.net_config = Dns.GetHostName() + Environment.NewLine;
             var localhost = Dns.GetHostEntry(string.Empty);
-            string localip = localhost.HostName;
-            var ipHostInfo = Dns.GetHostByName(localip);
+            string localHostName = localhost.HostName;
+            var ipHostInfo = Dns.GetHostByName(localHostName);
             IPAddress[] ipA = ipHostInfo.AddressList;
             for (int i = 0; i < ipA.Length; i++)   
             {  
